@@ -12,6 +12,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 
+[assembly: MelonInfo(typeof(DenjiChainsaws.Core), "Denji Chainsaws", "0.3.0", null)]
+
 namespace DenjiChainsaws
 {
     public class Core : MelonMod
