@@ -1630,6 +1630,7 @@ namespace DenjiChainsaws
             _starterCable = null;
             _starterTried = false;
             _pulled = false;
+            _pullTimer = 0f;
             _audioGo = null;
             _idleAudio = null;
             _revAudio = null;

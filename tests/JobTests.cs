@@ -279,6 +279,22 @@ namespace DenjiChainsaws.Tests
         }
 
         [Fact]
+        public void Cleanup_APullStillCountingDownAtASceneLoadBringsNothingOutInTheNextScene()
+        {
+            using Play p = new Play("");
+            Vector3 rest = GameObject.Find("DenjiStarterHandle").transform.position;
+            p.Game.RightHand.position = rest;
+            p.Game.RightController.TriggerButtonState.Active = true;
+            p.Game.Wait(0.05f);
+            p.Game.RightHand.position = rest + Vector3.forward * 0.3f;
+            p.Game.Wait(0.1f);
+            p.Game.LoadScene("Arena");
+            p.Game.Wait(1f);
+            Assert.NotNull(GameObject.Find("DenjiStarterHandle"));
+            Assert.Null(Play.Saw("Right"));
+        }
+
+        [Fact]
         public void Cleanup_ASceneLoadResetsAndBindsTheNewRig_ShutdownRemovesAllTheModMade()
         {
             using Play p = new Play(Play.NoStarter);
