@@ -116,7 +116,8 @@ namespace GameStandIn
         /// <summary>Runs the frame loop for that many seconds of game time.</summary>
         public void Wait(float seconds)
         {
-            for (int frame = 0; frame < (int)Math.Round(seconds / FrameTime); frame++)
+            int frames = (int)Math.Round(seconds / FrameTime);
+            for (int frame = 0; frame < frames; frame++)
             {
                 _time += FrameTime;
                 Time.deltaTime = (float)FrameTime;

@@ -74,10 +74,7 @@ namespace DenjiChainsaws.Tests
             p.PressB();
             Assert.Null(Play.Saw("Right"));
 
-            Vector3 rest = handle.position;
-            p.Game.RightHand.position = rest;
-            p.Game.RightController.TriggerButtonState.Active = true;
-            p.Game.Wait(0.05f);
+            Vector3 rest = p.HoldStarter();
             p.Game.RightHand.position = rest + Vector3.forward * 0.15f;
             p.Game.Wait(0.6f);
             Assert.Null(Play.Saw("Right"));
@@ -282,10 +279,7 @@ namespace DenjiChainsaws.Tests
         public void Cleanup_APullStillCountingDownAtASceneLoadBringsNothingOutInTheNextScene()
         {
             using Play p = new Play("");
-            Vector3 rest = GameObject.Find("DenjiStarterHandle").transform.position;
-            p.Game.RightHand.position = rest;
-            p.Game.RightController.TriggerButtonState.Active = true;
-            p.Game.Wait(0.05f);
+            Vector3 rest = p.HoldStarter();
             p.Game.RightHand.position = rest + Vector3.forward * 0.3f;
             p.Game.Wait(0.1f);
             p.Game.LoadScene("Arena");

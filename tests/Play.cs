@@ -47,6 +47,16 @@ namespace DenjiChainsaws.Tests
             Game.Wait(0.05f);
         }
 
+        /// <summary>Puts the right hand on the starter handle with the trigger held; answers where the handle rests.</summary>
+        public Vector3 HoldStarter()
+        {
+            Vector3 rest = GameObject.Find("DenjiStarterHandle").transform.position;
+            Game.RightHand.position = rest;
+            Game.RightController.TriggerButtonState.Active = true;
+            Game.Wait(0.05f);
+            return rest;
+        }
+
         /// <summary>Brings the saws out with B and waits until they have slid out.</summary>
         public void Deploy()
         {

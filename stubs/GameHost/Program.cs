@@ -73,26 +73,25 @@ static bool Run(Game game, string[] w)
 static void Show(Game game)
 {
     Console.WriteLine("-- t=" + Time.time.ToString("F2", CultureInfo.InvariantCulture) + "s scene=" + game.SceneName);
-    GameObject[] mine = ((GameObject[])Resources.FindObjectsOfTypeAll<GameObject>())
-        .Where(g => g.name.StartsWith("Denji") && g.name != "DenjiBloodDrop").ToArray();
-    foreach (GameObject g in mine)
+    GameObject[] all = (GameObject[])Resources.FindObjectsOfTypeAll<GameObject>();
+    foreach (GameObject g in all.Where(g => g.name.StartsWith("Denji") && g.name != "DenjiBloodDrop"))
     {
         string text = "  " + g.name + " at " + g.transform.position.ToString("F2") + (g.activeInHierarchy ? "" : " (hidden)");
         ChainsawManager saw = g.GetComponent<ChainsawManager>();
+        AudioSource[] sources = (AudioSource[])g.GetComponents<AudioSource>();
         if (saw != null)
         {
             string shown = string.Join(",", ((Renderer[])g.GetComponentsInChildren<Renderer>(true)).Where(r => r.enabled).Select(r => r.name));
-            bool ownSound = ((AudioSource[])g.GetComponents<AudioSource>()).Any(s => s.isPlaying);
             text += " rot=" + g.transform.rotation.eulerAngles.ToString("F0") + " running=" + saw.isRunning
-                + " revved=" + saw.isRevved + " shows=" + shown + " own sound=" + (ownSound ? "on" : "off");
+                + " revved=" + saw.isRevved + " shows=" + shown + " own sound=" + (sources.Any(s => s.isPlaying) ? "on" : "off");
         }
         Material tint = g.GetComponent<MeshRenderer>()?.material;
         if (g.name == "DenjiChainsawTint" && tint != null)
             text += " alpha=" + tint.color.a.ToString("F3", CultureInfo.InvariantCulture);
         Console.WriteLine(text);
-        foreach (AudioSource s in (AudioSource[])g.GetComponents<AudioSource>())
+        if (saw != null) continue;
+        foreach (AudioSource s in sources)
         {
-            if (g.GetComponent<ChainsawManager>() != null) continue;
             if (s.clip != null)
                 Console.WriteLine("    loop " + s.clip.name + " volume=" + s.volume.ToString("F2", CultureInfo.InvariantCulture)
                     + (s.isPlaying ? " playing" : " stopped"));
@@ -100,6 +99,6 @@ static void Show(Game game)
                 Console.WriteLine("    one-shot " + shot.clip.name + " volume=" + shot.volumeScale.ToString("F2", CultureInfo.InvariantCulture));
         }
     }
-    int drops = ((GameObject[])Resources.FindObjectsOfTypeAll<GameObject>()).Count(g => g.name == "DenjiBloodDrop");
+    int drops = all.Count(g => g.name == "DenjiBloodDrop");
     Console.WriteLine("  blood drops: " + drops);
 }
