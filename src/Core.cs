@@ -143,7 +143,7 @@ namespace DenjiChainsaws
             _movieSounds = _cfg.CreateEntry("MovieSounds", true, "Фраза Денджи");
             _voiceVolume = _cfg.CreateEntry("VoiceVolume", 0.95f, "Громкость фразы Денджи");
             _starterEnabled = _cfg.CreateEntry("StarterEnabled", true, "Стартер на груди (B только убирает пилы)");
-            _starterOut = _cfg.CreateEntry("StarterOut", DeployDuration, "Стартер: вынос от тела");
+            _starterOut = _cfg.CreateEntry("StarterOut", 0.15f, "Стартер: вынос от тела");
             _starterDown = _cfg.CreateEntry("StarterDown", 0.30f, "Стартер: высота от таза");
             _starterPull = _cfg.CreateEntry("StarterPull", 0.22f, "Стартер: длина выдергивания");
             _starterScale = _cfg.CreateEntry("StarterScale", 1f, "Стартер: размер");
@@ -174,7 +174,7 @@ namespace DenjiChainsaws
             if (_cfgVer.Value < 4)
             {
                 _starterDown.Value = 0.30f;
-                _starterOut.Value = DeployDuration;
+                _starterOut.Value = 0.15f;
                 _cfgVer.Value = 4;
             }
             if (_cfgVer.Value < 5)
@@ -526,7 +526,7 @@ namespace DenjiChainsaws
                 // The voice line is queued to play 0.4 s after deploy, counted down in
                 // UpdateAudio. It only plays if the saws are still out by then.
                 if (_movieSounds.Value && _voiceReady)
-                    _voiceDelay = DeployDistance;
+                    _voiceDelay = 0.4f;
             }
             EnsureTint();
             LoggerInstance.Msg("Denji saws out");
