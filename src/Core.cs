@@ -393,7 +393,6 @@ namespace DenjiChainsaws
                 // 1 gives 52 drops, 0.2 gives 10 and 3 gives 156.
                 int n = Mathf.RoundToInt(Mathf.Clamp(_bloodAmount.Value, 0.2f, 3f) * 52f);
                 Material mat = GetBloodMaterial();
-                Vector3 origin = pos;
                 for (int i = 0; i < n; i++)
                 {
                     GameObject g = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -406,7 +405,7 @@ namespace DenjiChainsaws
                     // Two of every three drops are large (0.022–0.048) and one is small
                     // (0.010–0.022).
                     float s = (i % 3 != 0) ? UnityEngine.Random.Range(0.022f, 0.048f) : UnityEngine.Random.Range(0.010f, 0.022f);
-                    g.transform.position = origin + UnityEngine.Random.insideUnitSphere * 0.04f;
+                    g.transform.position = pos + UnityEngine.Random.insideUnitSphere * 0.04f;
                     g.transform.localScale = new Vector3(s, s * UnityEngine.Random.Range(0.85f, 1.2f), s);
                     g.transform.rotation = UnityEngine.Random.rotation;
 
@@ -469,23 +468,23 @@ namespace DenjiChainsaws
 
             CacheRigColliders();
 
-            Saw a = SpawnSaw(false, false);
-            Saw b = SpawnSaw(true, false);
-            Saw c = SpawnSaw(false, true);
+            Saw right = SpawnSaw(false, false);
+            Saw left = SpawnSaw(true, false);
+            Saw head = SpawnSaw(false, true);
             // Spawning is all or nothing: if any of the three fails, the ones that did spawn are
             // destroyed so a partial set never stays in the scene.
-            if (a == null || b == null || c == null)
+            if (right == null || left == null || head == null)
             {
-                DestroySaw(a);
-                DestroySaw(b);
-                DestroySaw(c);
+                DestroySaw(right);
+                DestroySaw(left);
+                DestroySaw(head);
                 LoggerInstance.Warning("Failed to spawn all chainsaws");
                 return;
             }
 
-            _leftSaw = a;
-            _rightSaw = b;
-            _headSaw = c;
+            _leftSaw = left;
+            _rightSaw = right;
+            _headSaw = head;
             _mode = ModeOn;
             _rev = false;
 
@@ -493,12 +492,12 @@ namespace DenjiChainsaws
             {
                 if (_leftHand != null) SpawnBloodBurst(_leftHand.position);
                 if (_rightHand != null) SpawnBloodBurst(_rightHand.position);
-                if (c != null && c.go != null) SpawnBloodBurst(c.go.transform.position);
+                if (head != null && head.go != null) SpawnBloodBurst(head.go.transform.position);
             }
 
             // Start and stop clips and the engine loops are taken from the first spawned saw. All
             // three come from the same prefab, so one copy is enough.
-            ChainsawManager proto = a.mgr;
+            ChainsawManager proto = right.mgr;
             if (proto != null)
             {
                 _startClip = proto.chainsawStartSound;
@@ -879,12 +878,11 @@ namespace DenjiChainsaws
             if (!_movieSounds.Value) return;
 
             string dir = SoundDir;
-            string prelude;
             try { Directory.CreateDirectory(dir); }
             catch (Exception e) { LoggerInstance.Warning("sounds dir failed: " + e.Message); }
             LoggerInstance.Msg("sounds dir=" + dir);
-            prelude = Path.Combine(dir, "denji_damn.wav");
-            _voiceReady = EnsureSoundFile(dir, "denji_damn.wav") && Mci.Open("denji_voice", prelude, _voiceVolume.Value);
+            string voicePath = Path.Combine(dir, "denji_damn.wav");
+            _voiceReady = EnsureSoundFile(dir, "denji_damn.wav") && Mci.Open("denji_voice", voicePath, _voiceVolume.Value);
             if (!_voiceReady) LoggerInstance.Warning("voice mci failed: " + Mci.LastError);
             LoggerInstance.Msg("movie sounds voice=" + _voiceReady);
         }
@@ -1336,8 +1334,8 @@ namespace DenjiChainsaws
 
             HVRController leftCtrl = _inputs != null ? _inputs.LeftController : null;
             HVRController rightCtrl = _inputs != null ? _inputs.RightController : null;
-            bool trigA = IsTrigger(leftCtrl);
-            bool trigB = IsTrigger(rightCtrl);
+            bool leftTrigger = IsTrigger(leftCtrl);
+            bool rightTrigger = IsTrigger(rightCtrl);
 
             if (!_starterHeld)
             {
@@ -1348,9 +1346,9 @@ namespace DenjiChainsaws
                 // hand is checked first when both qualify.
                 if (_mode == ModeOff)
                 {
-                    if (trigA && _leftHand != null && !IsGrabbing(_leftGrabber) && dl < 0.2f)
+                    if (leftTrigger && _leftHand != null && !IsGrabbing(_leftGrabber) && dl < 0.2f)
                         BeginHold(_leftHand);
-                    else if (trigB && _rightHand != null && !IsGrabbing(_rightGrabber) && dr < 0.2f)
+                    else if (rightTrigger && _rightHand != null && !IsGrabbing(_rightGrabber) && dr < 0.2f)
                         BeginHold(_rightHand);
                 }
 
@@ -1376,7 +1374,7 @@ namespace DenjiChainsaws
                 }
                 // The hold is kept only while the trigger of the holding hand stays down, or ends
                 // if that hand reference is lost.
-                if (!(_starterHand == _leftHand ? trigA : trigB) || _starterHand == null)
+                if (!(_starterHand == _leftHand ? leftTrigger : rightTrigger) || _starterHand == null)
                     EndHold();
             }
 
