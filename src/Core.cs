@@ -549,7 +549,7 @@ namespace DenjiChainsaws
             // A scale below 0.2 is raised to 0.2, so a zero or negative setting cannot make the
             // saw vanish or flip.
             go.transform.SetParent(null, false);
-            go.transform.localScale = UnityEngine.Vector3.one * Mathf.Max(0.2f, head ? _headScale.Value : _handScale.Value);
+            go.transform.localScale = Vector3.one * Mathf.Max(0.2f, head ? _headScale.Value : _handScale.Value);
             // Socket and grab components are removed or disabled so the player cannot grab, drop
             // or holster a saw that is driven by the hand.
             DestroyComponentByName(go, "HVRTagSocketable");
@@ -809,16 +809,16 @@ namespace DenjiChainsaws
                 }
                 else if (_rig != null)
                 {
-                    pos = _rig.position + UnityEngine.Vector3.up * 1.55f;
+                    pos = _rig.position + Vector3.up * 1.55f;
                     rot = _rig.rotation;
                 }
                 else
                 {
-                    pos = UnityEngine.Vector3.zero;
-                    rot = UnityEngine.Quaternion.identity;
+                    pos = Vector3.zero;
+                    rot = Quaternion.identity;
                     return false;
                 }
-                rot = rot * UnityEngine.Quaternion.Euler(_headPitch.Value, _headYaw.Value, _headRoll.Value);
+                rot = rot * Quaternion.Euler(_headPitch.Value, _headYaw.Value, _headRoll.Value);
                 return true;
             }
             Transform hand = s.hand;
@@ -920,7 +920,7 @@ namespace DenjiChainsaws
                     string asmPath = Assembly.GetExecutingAssembly().Location;
                     if (!string.IsNullOrEmpty(asmPath))
                     {
-                    string modDir = Path.GetDirectoryName(asmPath);
+                        string modDir = Path.GetDirectoryName(asmPath);
                         if (!string.IsNullOrEmpty(modDir))
                             return Path.Combine(modDir, SoundFolder);
                     }
@@ -1076,9 +1076,9 @@ namespace DenjiChainsaws
             if (_cam == null) return;
             try
             {
-        // Sprites/Default is used for its alpha blending, which the fade depends on. The quad sits
-        // 0.35 m in front of the camera at 1.4 scale, so it covers the view.
-        Shader sh = Shader.Find("Sprites/Default");
+                // Sprites/Default is used for its alpha blending, which the fade depends on. The quad
+                // sits 0.35 m in front of the camera at 1.4 scale, so it covers the view.
+                Shader sh = Shader.Find("Sprites/Default");
                 if (sh == null) throw new Exception("Sprites/Default not found");
 
                 _tintGo = GameObject.CreatePrimitive(PrimitiveType.Quad);
@@ -1222,8 +1222,8 @@ namespace DenjiChainsaws
             anchorGo.transform.SetParent(chest, false);
             // The anchor sits under the pelvis, StarterDown up and StarterOut forward, in the
             // pelvis's local space.
-            anchorGo.transform.localPosition = new UnityEngine.Vector3(0f, _starterDown.Value, _starterOut.Value);
-            anchorGo.transform.localRotation = UnityEngine.Quaternion.identity;
+            anchorGo.transform.localPosition = new Vector3(0f, _starterDown.Value, _starterOut.Value);
+            anchorGo.transform.localRotation = Quaternion.identity;
             _starterAnchor = anchorGo.transform;
 
             Rigidbody arb = anchorGo.AddComponent<Rigidbody>();
@@ -1233,9 +1233,9 @@ namespace DenjiChainsaws
             GameObject handleGo = UnityEngine.Object.Instantiate(handleSrc.gameObject);
             handleGo.name = "DenjiStarterHandle";
             handleGo.transform.SetParent(_starterAnchor, false);
-            handleGo.transform.localPosition = UnityEngine.Vector3.zero;
-            handleGo.transform.localRotation = UnityEngine.Quaternion.Euler(10.7f, 0f, 0f);
-            handleGo.transform.localScale = UnityEngine.Vector3.one * _starterScale.Value;
+            handleGo.transform.localPosition = Vector3.zero;
+            handleGo.transform.localRotation = Quaternion.Euler(10.7f, 0f, 0f);
+            handleGo.transform.localScale = Vector3.one * _starterScale.Value;
             // The rest pose is stored so the unheld handle can spring back to it.
             _starterBaseRot = handleGo.transform.localRotation;
             _starterBasePos = handleGo.transform.localPosition;
@@ -1259,7 +1259,7 @@ namespace DenjiChainsaws
             csGo.transform.SetParent(_starterAnchor.parent, false);
             // The cable starts slightly above the anchor and halfway out, so the line runs from
             // near the body to the handle.
-            csGo.transform.localPosition = new UnityEngine.Vector3(0f, _starterDown.Value + 0.06f, _starterOut.Value * 0.5f);
+            csGo.transform.localPosition = new Vector3(0f, _starterDown.Value + 0.06f, _starterOut.Value * 0.5f);
             _cableStart = csGo.transform;
 
             PullStartHandleManager mgr = handleGo.GetComponent<PullStartHandleManager>();
@@ -1283,8 +1283,8 @@ namespace DenjiChainsaws
                 GameObject cableGo = UnityEngine.Object.Instantiate(cableSrc.gameObject);
                 cableGo.name = "DenjiStarterCable";
                 cableGo.transform.SetParent(_starterAnchor, false);
-                cableGo.transform.localPosition = UnityEngine.Vector3.zero;
-                cableGo.transform.localRotation = UnityEngine.Quaternion.identity;
+                cableGo.transform.localPosition = Vector3.zero;
+                cableGo.transform.localRotation = Quaternion.identity;
                 _starterCable = cableGo.GetComponent<LineRenderer>();
                 if (_starterCable != null)
                 {
