@@ -87,7 +87,7 @@ namespace DenjiChainsaws
 
         private int _mode;
         private bool _rev;
-        private bool _wasB;
+        private bool _wasTogglePressed;
         private float _bindTimer;
         private float _searchTimer;
         private float _camTimer;
@@ -307,10 +307,10 @@ namespace DenjiChainsaws
             HVRController right = _inputs.RightController;
 
             bool pressed = IsTogglePressed(left) || IsTogglePressed(right);
-            // The action fires only on the press edge; _wasB is updated every frame, so holding
-            // the button does not repeat it. With the chest starter enabled and built, the button
-            // can only put the saws away, and the starter brings them out.
-            if (pressed && !_wasB)
+            // The action fires only on the press edge; _wasTogglePressed is updated every frame, so
+            // holding the button does not repeat it. With the chest starter enabled and built, the
+            // button can only put the saws away, and the starter brings them out.
+            if (pressed && !_wasTogglePressed)
             {
                 if (_starterEnabled.Value && _starterHandle != null)
                 {
@@ -322,7 +322,7 @@ namespace DenjiChainsaws
                     Toggle();
                 }
             }
-            _wasB = pressed;
+            _wasTogglePressed = pressed;
         }
 
         private static bool IsTogglePressed(HVRController controller)
@@ -582,7 +582,7 @@ namespace DenjiChainsaws
             catch { }
             try
             {
-                ParticleSystem[] ps = (ParticleSystem[])go.GetComponentsInChildren<ParticleSystem>(true);
+                ParticleSystem[] ps = go.GetComponentsInChildren<ParticleSystem>(true);
                 if (ps != null)
                 {
                     for (int i = 0; i < ps.Length; i++)
@@ -621,7 +621,7 @@ namespace DenjiChainsaws
 
             // The prefab's own audio sources are silenced. The engine sound comes from the mod's
             // shared sources so three saws do not play three loops.
-            AudioSource[] owned = (AudioSource[])go.GetComponents<AudioSource>();
+            AudioSource[] owned = go.GetComponents<AudioSource>();
             if (owned != null)
             {
                 for (int i = 0; i < owned.Length; i++)
@@ -658,7 +658,7 @@ namespace DenjiChainsaws
             s.rot = targetRot;
             go.transform.SetPositionAndRotation(s.pos, s.rot);
 
-            Collider[] cols = (Collider[])go.GetComponentsInChildren<Collider>(true);
+            Collider[] cols = go.GetComponentsInChildren<Collider>(true);
             if (cols != null)
             {
                 for (int i = 0; i < cols.Length; i++)
@@ -678,7 +678,7 @@ namespace DenjiChainsaws
                 }
             }
 
-            Renderer[] rends = (Renderer[])go.GetComponentsInChildren<Renderer>(true);
+            Renderer[] rends = go.GetComponentsInChildren<Renderer>(true);
             if (rends != null)
             {
                 for (int i = 0; i < rends.Length; i++)
@@ -1163,7 +1163,7 @@ namespace DenjiChainsaws
         {
             _rigColliders.Clear();
             if (_rig == null) return;
-            Collider[] cols = (Collider[])_rig.GetComponentsInChildren<Collider>(true);
+            Collider[] cols = _rig.GetComponentsInChildren<Collider>(true);
             if (cols == null) return;
             for (int i = 0; i < cols.Length; i++)
             {
@@ -1297,7 +1297,7 @@ namespace DenjiChainsaws
 
             if (_starterRb != null)
             {
-                Collider[] cols = (Collider[])handleGo.GetComponentsInChildren<Collider>(true);
+                Collider[] cols = handleGo.GetComponentsInChildren<Collider>(true);
                 if (cols != null)
                 {
                     for (int i = 0; i < cols.Length; i++)
@@ -1449,8 +1449,8 @@ namespace DenjiChainsaws
         private void SetHandCollision(Transform hand, bool ignore)
         {
             if (hand == null || _starterHandle == null) return;
-            Collider[] hs = (Collider[])_starterHandle.GetComponentsInChildren<Collider>(true);
-            Collider[] ha = (Collider[])hand.GetComponentsInChildren<Collider>(true);
+            Collider[] hs = _starterHandle.GetComponentsInChildren<Collider>(true);
+            Collider[] ha = hand.GetComponentsInChildren<Collider>(true);
             for (int i = 0; i < hs.Length; i++)
             {
                 if (hs[i] == null) continue;
@@ -1469,7 +1469,7 @@ namespace DenjiChainsaws
                 // This search also returns objects that are not in any scene. A root object with
                 // no scene name is taken first and ends the search; otherwise the first root-level
                 // scene copy is used.
-                GameObject[] all = (GameObject[])Resources.FindObjectsOfTypeAll<GameObject>();
+                GameObject[] all = Resources.FindObjectsOfTypeAll<GameObject>();
                 if (all == null) return;
 
                 GameObject best = null;
@@ -1642,7 +1642,7 @@ namespace DenjiChainsaws
 
             _mode = ModeOff;
             _rev = false;
-            _wasB = false;
+            _wasTogglePressed = false;
             _voiceDelay = 0f;
             _engineDelay = 0f;
             _prefab = null;
@@ -1663,7 +1663,7 @@ namespace DenjiChainsaws
         {
             try
             {
-                Component[] cs = (Component[])obj.GetComponents<Component>();
+                Component[] cs = obj.GetComponents<Component>();
                 if (cs == null) return;
                 for (int i = 0; i < cs.Length; i++)
                 {
@@ -1684,7 +1684,7 @@ namespace DenjiChainsaws
         {
             try
             {
-                Component[] cs = (Component[])obj.GetComponents<Component>();
+                Component[] cs = obj.GetComponents<Component>();
                 if (cs == null) return;
                 for (int i = 0; i < cs.Length; i++)
                 {
@@ -1708,7 +1708,7 @@ namespace DenjiChainsaws
 
         private static GameObject FindRigByPrefix()
         {
-            Transform[] all = (Transform[])UnityEngine.Object.FindObjectsOfType<Transform>(true);
+            Transform[] all = UnityEngine.Object.FindObjectsOfType<Transform>(true);
             if (all == null) return null;
             for (int i = 0; i < all.Length; i++)
             {
@@ -1727,7 +1727,7 @@ namespace DenjiChainsaws
             if (root == null) return null;
             // Returns the first match in hierarchy order, inactive objects included.
             if (root.name == name) return root;
-            Transform[] all = (Transform[])root.GetComponentsInChildren<Transform>(true);
+            Transform[] all = root.GetComponentsInChildren<Transform>(true);
             if (all == null) return null;
             for (int i = 0; i < all.Length; i++)
             {
