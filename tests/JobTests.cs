@@ -192,7 +192,7 @@ namespace DenjiChainsaws.Tests
         {
             using Play p = new Play(Play.NoStarter + "StartVolume = 0.7\nIdleVolume = 0.9\nRevVolume = 0.6\nStopVolume = 0.4\n");
             p.PressB();
-            AudioSource[] sources = (AudioSource[])GameObject.Find("DenjiChainsawAudio").GetComponents<AudioSource>();
+            AudioSource[] sources = GameObject.Find("DenjiChainsawAudio").GetComponents<AudioSource>();
             AudioSource idle = sources[0], rev = sources[1], shot = sources[2];
             Assert.Equal(("chainsaw_start", 0.7f), (shot.oneShots.Single().clip.name, shot.oneShots.Single().volumeScale));
             Assert.Equal((0f, 0f), (idle.volume, rev.volume));

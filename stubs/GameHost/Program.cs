@@ -73,12 +73,12 @@ static bool Run(Game game, string[] w)
 static void Show(Game game)
 {
     Console.WriteLine("-- t=" + Time.time.ToString("F2", CultureInfo.InvariantCulture) + "s scene=" + game.SceneName);
-    GameObject[] all = (GameObject[])Resources.FindObjectsOfTypeAll<GameObject>();
+    GameObject[] all = Resources.FindObjectsOfTypeAll<GameObject>();
     foreach (GameObject g in all.Where(g => g.name.StartsWith("Denji") && g.name != "DenjiBloodDrop"))
     {
         string text = "  " + g.name + " at " + g.transform.position.ToString("F2") + (g.activeInHierarchy ? "" : " (hidden)");
         ChainsawManager saw = g.GetComponent<ChainsawManager>();
-        AudioSource[] sources = (AudioSource[])g.GetComponents<AudioSource>();
+        AudioSource[] sources = g.GetComponents<AudioSource>();
         if (saw != null)
         {
             string shown = string.Join(",", ((Renderer[])g.GetComponentsInChildren<Renderer>(true)).Where(r => r.enabled).Select(r => r.name));
